@@ -26,16 +26,16 @@ namespace PCGuard.App
         /// Navigation buttons and version controls; InitializeComponent puts all of these into the
         /// left column, in this order.
         /// </summary>
-        private Button DashboardButton = new Button();
-        private Button SystemButton = new Button();
-        private Button SecurityButton = new Button();
-        private Button UpdatesButton = new Button();
-        private Button DriversButton = new Button();
-        private Button MaintenanceButton = new Button();
-        private Button NetworkButton = new Button();
-        private Button ReportButton = new Button();
+        private Button DashboardButton = new Button { Content = "⌂   Dashboard" };
+        private Button SystemButton = new Button { Content = "▥   System" };
+        private Button SecurityButton = new Button { Content = "⛨   Sicherheit" };
+        private Button UpdatesButton = new Button { Content = "⟳   Updates" };
+        private Button DriversButton = new Button { Content = "⚙   Treiber" };
+        private Button MaintenanceButton = new Button { Content = "✚   Wartung" };
+        private Button NetworkButton = new Button { Content = "⇄   Netzwerk" };
+        private Button ReportButton = new Button { Content = "☰   Bericht" };
         private TextBlock CurrentVersionText = new TextBlock();
-        private Button CheckPcGuardUpdateButton = new Button();
+        private Button CheckPcGuardUpdateButton = new Button { Content = "NACH NEUER VERSION SUCHEN" };
 
         /// <summary>
         /// Dashboard controls, including the progress card and the summary text blocks; every
@@ -46,16 +46,16 @@ namespace PCGuard.App
         private TextBlock PageSubtitle = new TextBlock();
         private TextBlock StatusText = new TextBlock();
         private TextBlock StatusDescription = new TextBlock();
-        private Button StartCheckButton = new Button();
+        private Button StartCheckButton = new Button { Content = "PRÜFUNG STARTEN" };
         private Border ProgressCard = new Border();
         private TextBlock ProgressText = new TextBlock();
         private ProgressBar ScanProgress = new ProgressBar();
         private TextBlock SecurityStatusText = new TextBlock();
-        private Button SecurityCheckButton = new Button();
+        private Button SecurityCheckButton = new Button { Content = "SICHERHEIT PRÜFEN" };
         private TextBlock UpdateStatusText = new TextBlock();
-        private Button UpdateCheckButton = new Button();
+        private Button UpdateCheckButton = new Button { Content = "UPDATES PRÜFEN" };
         private TextBlock SystemStatusText = new TextBlock();
-        private Button SystemCheckButton = new Button();
+        private Button SystemCheckButton = new Button { Content = "SYSTEM PRÜFEN" };
         private TextBlock WindowsVersionText = new TextBlock();
         private TextBlock ComputerNameText = new TextBlock();
         private TextBlock ProcessorText = new TextBlock();
@@ -92,8 +92,8 @@ namespace PCGuard.App
         private TextBlock SecurityPageDescriptionText = new TextBlock();
         private TextBlock SecurityScanStatusText = new TextBlock();
         private ProgressBar SecurityScanProgressBar = new ProgressBar();
-        private Button QuickVirusScanButton = new Button();
-        private Button FullVirusScanButton = new Button();
+        private Button QuickVirusScanButton = new Button { Content = "SCHNELLÜBERPRÜFUNG STARTEN" };
+        private Button FullVirusScanButton = new Button { Content = "VOLLSTÄNDIGE ÜBERPRÜFUNG STARTEN" };
         private TextBlock SecurityLastScanResultText = new TextBlock();
         private TextBlock SecurityThreatCountText = new TextBlock();
         private TextBlock SecurityRemediatedCountText = new TextBlock();
@@ -107,8 +107,8 @@ namespace PCGuard.App
         private TextBlock DefenderSignatureText = new TextBlock();
         private TextBlock DefenderQuickScanText = new TextBlock();
         private TextBlock DefenderFullScanText = new TextBlock();
-        private Button CustomVirusScanButton = new Button();
-        private Button DefenderUpdateButton = new Button();
+        private Button CustomVirusScanButton = new Button { Content = "DATEIEN ÜBERPRÜFEN" };
+        private Button DefenderUpdateButton = new Button { Content = "SICHERHEITSINTELLIGENZ AKTUALISIEREN" };
 
         /// <summary>
         /// Updates page controls, with a DataGrid for the update list.
@@ -116,7 +116,7 @@ namespace PCGuard.App
         private ScrollViewer UpdatesPage = new ScrollViewer();
         private TextBlock UpdateMainStatusText = new TextBlock();
         private TextBlock UpdateDescriptionText = new TextBlock();
-        private Button SearchUpdatesButton = new Button();
+        private Button SearchUpdatesButton = new Button { Content = "NACH UPDATES SUCHEN" };
         private TextBlock UpdateCountText = new TextBlock();
         private TextBlock UpdateSizeText = new TextBlock();
         private TextBlock UpdateServiceText = new TextBlock();
@@ -130,7 +130,7 @@ namespace PCGuard.App
         private ScrollViewer DriversPage = new ScrollViewer();
         private TextBlock DriverMainStatusText = new TextBlock();
         private TextBlock DriverDescriptionText = new TextBlock();
-        private Button SearchDriversButton = new Button();
+        private Button SearchDriversButton = new Button { Content = "TREIBER PRÜFEN" };
         private TextBlock DriverDeviceCountText = new TextBlock();
         private TextBlock DriverProblemCountText = new TextBlock();
         private TextBlock DriverUpdateCountText = new TextBlock();
@@ -198,6 +198,14 @@ namespace PCGuard.App
             SearchUpdatesButton.Click += SearchUpdatesButton_Click;
             SearchDriversButton.Click += SearchDriversButton_Click;
 
+            // The menu entries share the style of the entries that the licence, repair and legal
+            // pages add to the same column later.
+            Style menuButtonStyle = (Style)FindResource("MenuButtonStyle");
+            foreach (Button menuButton in new[] { DashboardButton, SystemButton, SecurityButton, UpdatesButton, DriversButton, MaintenanceButton, NetworkButton, ReportButton })
+            {
+                menuButton.Style = menuButtonStyle;
+            }
+
             StackPanel navigation = CreateLayoutPanel(
                 DashboardButton, SystemButton, SecurityButton, UpdatesButton,
                 DriversButton, MaintenanceButton, NetworkButton, ReportButton,
@@ -217,11 +225,11 @@ namespace PCGuard.App
             SystemPage.Content = CreateLayoutPanel(
                 SystemWindowsText, SystemBuildText, SystemProcessorText, SystemRamText,
                 SystemGpuText, SystemMotherboardText, SystemBiosText, SystemDrivesText,
-                CreateLayoutButton(SystemCheckButton_Click));
+                CreateLayoutButton("SYSTEMINFORMATIONEN AKTUALISIEREN", SystemCheckButton_Click));
 
             SecurityPage.Content = CreateLayoutPanel(
                 SecurityPageStatusText, SecurityPageDescriptionText,
-                CreateLayoutButton(SecurityCheckButton_Click),
+                CreateLayoutButton("DEFENDER-STATUS PRÜFEN", SecurityCheckButton_Click),
                 SecurityScanStatusText, SecurityScanProgressBar,
                 QuickVirusScanButton, FullVirusScanButton,
                 SecurityLastScanResultText, SecurityThreatCountText, SecurityRemediatedCountText,
@@ -234,30 +242,30 @@ namespace PCGuard.App
             UpdatesPage.Content = CreateLayoutPanel(
                 UpdateMainStatusText, UpdateDescriptionText, SearchUpdatesButton,
                 UpdateCountText, UpdateSizeText, UpdateServiceText,
-                CreateLayoutButton(SearchUpdatesButton_Click),
+                CreateLayoutButton("UPDATE-LISTE AKTUALISIEREN", SearchUpdatesButton_Click),
                 UpdatesDataGrid, UpdateListFooterText);
 
             DriversPage.Content = CreateLayoutPanel(
                 DriverMainStatusText, DriverDescriptionText, SearchDriversButton,
                 DriverDeviceCountText, DriverProblemCountText, DriverUpdateCountText,
                 DriversDataGrid,
-                CreateLayoutButton(SearchDriversButton_Click),
+                CreateLayoutButton("TREIBERLISTE AKTUALISIEREN", SearchDriversButton_Click),
                 DriverUpdatesDataGrid, DriverListFooterText);
 
             MaintenancePage.Content = CreateLayoutPanel(
                 MaintenanceStatusText, MaintenanceDescriptionText,
-                CreateLayoutButton(MaintenanceScanButton_Click),
+                CreateLayoutButton("TEMPORÄRE DATEIEN ANALYSIEREN", MaintenanceScanButton_Click),
                 UserTempText, WindowsTempText, MaintenanceFreeSpaceText);
 
             NetworkPage.Content = CreateLayoutPanel(
                 NetworkStatusText, NetworkDescriptionText,
-                CreateLayoutButton(NetworkCheckButton_Click),
+                CreateLayoutButton("NETZWERK PRÜFEN", NetworkCheckButton_Click),
                 NetworkAdapterCountText, NetworkInternetText, NetworkPingText,
                 NetworkDataGrid);
 
             ReportPage.Content = CreateLayoutPanel(
                 ReportStatusText, ReportDescriptionText,
-                CreateLayoutButton(CreateReportButton_Click),
+                CreateLayoutButton("BERICHT ERSTELLEN", CreateReportButton_Click),
                 ReportPreviewTextBox);
 
             Grid pages = new Grid();
@@ -298,9 +306,9 @@ namespace PCGuard.App
         /// Builds an unnamed button whose only behaviour is the given handler. No field refers to
         /// it, so after InitializeComponent it can be reached only through the visual tree.
         /// </summary>
-        private static Button CreateLayoutButton(RoutedEventHandler handler)
+        private static Button CreateLayoutButton(string caption, RoutedEventHandler handler)
         {
-            Button button = new Button();
+            Button button = new Button { Content = caption };
             button.Click += handler;
             return button;
         }
@@ -607,6 +615,111 @@ namespace PCGuard.App
             public string Title { get; set; } = "";
             public string Description { get; set; } = "";
             public string Command { get; set; } = "";
+        }
+
+        /// <summary>
+        /// One row of UpdatesDataGrid, as the Windows Update Agent search reports it. SizeMb is 0
+        /// when the download size could not be read, and UpdateId lets the install find the same
+        /// update again in a fresh search.
+        /// </summary>
+        private class UpdateItem
+        {
+            public string Title { get; set; } = "";
+            public string KB { get; set; } = "";
+            public string Size { get; set; } = "";
+            public string Status { get; set; } = "";
+            public double SizeMb { get; set; }
+            public string UpdateId { get; set; } = "";
+        }
+
+        /// <summary>
+        /// A driver offer from Windows Update has the same columns as any other update; the own
+        /// type keeps the two lists apart.
+        /// </summary>
+        private sealed class DriverUpdateItem : UpdateItem
+        {
+        }
+
+        private sealed class DriverItem
+        {
+            public string Name { get; set; } = "";
+            public string Manufacturer { get; set; } = "";
+            public string DriverVersion { get; set; } = "";
+            public string DriverDate { get; set; } = "";
+            public string Status { get; set; } = "";
+            public string DeviceId { get; set; } = "";
+            public string Class { get; set; } = "";
+            public string InfName { get; set; } = "";
+            public string Signer { get; set; } = "";
+            public bool IsSigned { get; set; }
+            public int ErrorCode { get; set; }
+            public bool IsProblem { get; set; }
+        }
+
+        private sealed class NetworkItem
+        {
+            public string Name { get; set; } = "";
+            public string Type { get; set; } = "";
+            public string Ip { get; set; } = "";
+            public string Gateway { get; set; } = "";
+            public string Dns { get; set; } = "";
+        }
+
+        /// <summary>
+        /// One finished Defender scan. The list is saved as JSON and read back at start, so every
+        /// stored value has a public setter; FilesText and DurationText are derived and only
+        /// written, never read back.
+        /// </summary>
+        private sealed class ScanHistoryItem
+        {
+            public DateTime Date { get; set; }
+            public string ScanType { get; set; } = "";
+            public string Result { get; set; } = "";
+            public int Threats { get; set; }
+            public int Remediated { get; set; }
+            public int? FilesScanned { get; set; }
+            public TimeSpan Duration { get; set; }
+
+            /// <summary>
+            /// Worded as the last-scan summary words it: quick and full scans have no count.
+            /// </summary>
+            public string FilesText =>
+                FilesScanned.HasValue ? FilesScanned.Value.ToString("N0") : "Von Defender nicht bereitgestellt";
+
+            /// <summary>
+            /// mm:ss drops the hours, so a scan of an hour or more is shown as hh:mm:ss.
+            /// </summary>
+            public string DurationText =>
+                Duration.TotalHours >= 1 ? Duration.ToString(@"hh\:mm\:ss") : Duration.ToString(@"mm\:ss");
+
+            /// <summary>
+            /// ScanHistoryListBox shows each entry through this line.
+            /// </summary>
+            public override string ToString()
+            {
+                return $"{Date:dd.MM.yyyy HH:mm} – {ScanType}: {Result}";
+            }
+        }
+
+        /// <summary>
+        /// The outcome of one update installation. Only the two factories create it, so a failure
+        /// never carries a restart request.
+        /// </summary>
+        private sealed class UpdateInstallResult
+        {
+            public bool Success { get; private set; }
+            public string Message { get; private set; } = "";
+            public bool RebootRequired { get; private set; }
+
+            public static UpdateInstallResult Failed(string message)
+            {
+                return new UpdateInstallResult { Message = message };
+            }
+
+            public static UpdateInstallResult Succeeded(string message, bool rebootRequired)
+            {
+                return new UpdateInstallResult { Success = true, Message = message, RebootRequired = rebootRequired };
+            }
         }
     }
 }

@@ -465,6 +465,9 @@ namespace PCGuard.App
             }
 
             HideAllPages();
+            // The access control opens this page while a legal page may still be shown; the legal
+            // pages lie beneath it and would show through its transparent background.
+            HideLegalPages();
 
             licensePage.Visibility = Visibility.Visible;
 

@@ -31,6 +31,184 @@ namespace PCGuard.App;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// Signs in with the address and password from the sign-in card. Only a successful reply that
+    /// carries a token changes the sign-in state; the navigation is unlocked at once instead of on
+    /// the next access control tick.
+    /// </summary>
+    private async void PublisherLoginButton_Click(object sender, RoutedEventArgs e)
+    {
+        string email = publisherEmailBox.Text.Trim();
+        string password = publisherPasswordBox.Password;
+
+        if (email.Length == 0 || password.Length == 0)
+        {
+            SetLoginStatus("Bitte geben Sie E-Mail-Adresse und Passwort ein.", OrangeBrush);
+            return;
+        }
+
+        await RunLoginCardRequestAsync(loginButton, "Anmeldung läuft...", "Die Anmeldung ist fehlgeschlagen:", async () =>
+        {
+            var response = await LoginAsync(email, password);
+
+            if (response == null || !response.Success || string.IsNullOrWhiteSpace(response.Token))
+            {
+                SetLoginStatus(response?.Message ?? "Die Anmeldung ist fehlgeschlagen.", RedBrush);
+                return;
+            }
+
+            licenseSessionToken = response.Token;
+            ApplyLicenseInformation(response);
+            RememberEmailAddress(email);
+            publisherPasswordBox.Clear();
+            SetLoginStatus("Angemeldet als " + email + ".", GreenBrush);
+
+            UpdateLicensePage();
+            UpdateProtectedNavigation();
+        });
+    }
+
+    /// <summary>
+    /// Enter in the e-mail or password box signs in as the button does; a disabled button means a
+    /// request is already running.
+    /// </summary>
+    private void LoginInput_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (e.Key != System.Windows.Input.Key.Enter)
+        {
+            return;
+        }
+
+        e.Handled = true;
+
+        if (loginButton.IsEnabled)
+        {
+            PublisherLoginButton_Click(sender, e);
+        }
+    }
+
+    /// <summary>
+    /// Creates the account; the server sends a confirmation mail, so registering signs nobody in.
+    /// </summary>
+    private async void RegisterButton_Click(object sender, RoutedEventArgs e)
+    {
+        string email = publisherEmailBox.Text.Trim();
+        string password = publisherPasswordBox.Password;
+
+        if (email.Length == 0 || password.Length == 0)
+        {
+            SetLoginStatus("Bitte geben Sie für die Registrierung E-Mail-Adresse und Passwort ein.", OrangeBrush);
+            return;
+        }
+
+        await RunLoginCardRequestAsync(registerButton, "Registrierung wird gesendet...", "Die Registrierung ist fehlgeschlagen:", async () =>
+        {
+            var response = await PostLicenseApiAsync(
+                "register.php",
+                new { email, password },
+                new RegisterApiResponse { Message = "Die Registrierung konnte nicht abgeschlossen werden." });
+
+            if (response == null || !response.Success)
+            {
+                SetLoginStatus(response?.Message ?? "Die Registrierung ist fehlgeschlagen.", RedBrush);
+                return;
+            }
+
+            RememberEmailAddress(email);
+            SetLoginStatus(
+                string.IsNullOrWhiteSpace(response.Message)
+                    ? "Registrierung erfolgreich. Bitte bestätigen Sie Ihre E-Mail-Adresse über den Link in der E-Mail."
+                    : response.Message,
+                GreenBrush);
+        });
+    }
+
+    private async void ForgotPasswordButton_Click(object sender, RoutedEventArgs e)
+    {
+        string email = publisherEmailBox.Text.Trim();
+
+        if (email.Length == 0)
+        {
+            SetLoginStatus("Bitte geben Sie Ihre E-Mail-Adresse ein.", OrangeBrush);
+            return;
+        }
+
+        await RunLoginCardRequestAsync(forgotPasswordButton, "Anfrage wird gesendet...", "Die Anfrage ist fehlgeschlagen:", async () =>
+        {
+            var response = await PostLicenseApiAsync(
+                "forgot_password.php",
+                new { email },
+                new ForgotPasswordApiResponse { Message = "Die Anfrage konnte nicht verarbeitet werden." });
+
+            SetLoginStatus(
+                response?.Message ?? "Keine Antwort vom Lizenzserver erhalten.",
+                response?.Success == true ? GreenBrush : RedBrush);
+        });
+    }
+
+    private async void ResendVerificationButton_Click(object sender, RoutedEventArgs e)
+    {
+        string email = publisherEmailBox.Text.Trim();
+
+        if (email.Length == 0)
+        {
+            SetLoginStatus("Bitte geben Sie Ihre E-Mail-Adresse ein.", OrangeBrush);
+            return;
+        }
+
+        await RunLoginCardRequestAsync(resendVerificationButton, "Bestätigungs-E-Mail wird angefordert...", "Die Anfrage ist fehlgeschlagen:", async () =>
+        {
+            var response = await PostLicenseApiAsync(
+                "resend_verification.php",
+                new { email },
+                new ResendVerificationApiResponse { Message = "Die Bestätigungs-E-Mail konnte nicht gesendet werden." });
+
+            SetLoginStatus(
+                response?.Message ?? "Keine Antwort vom Lizenzserver erhalten.",
+                response?.Success == true ? GreenBrush : RedBrush);
+        });
+    }
+
+    /// <summary>
+    /// Runs one request of the sign-in card: its button stays disabled until the request ends,
+    /// and a failed connection is worded as the purchase words it.
+    /// </summary>
+    private async Task RunLoginCardRequestAsync(Button button, string workingText, string failureText, Func<Task> request)
+    {
+        button.IsEnabled = false;
+        SetLoginStatus(workingText, BlueBrush);
+
+        try
+        {
+            await request();
+        }
+        catch (HttpRequestException)
+        {
+            SetLoginStatus("Der Lizenzserver konnte nicht erreicht werden.", RedBrush);
+        }
+        catch (TaskCanceledException)
+        {
+            SetLoginStatus("Die Anfrage an den Lizenzserver hat zu lange gedauert.", RedBrush);
+        }
+        catch (Exception ex)
+        {
+            SetLoginStatus(failureText + " " + ex.Message, RedBrush);
+        }
+        finally
+        {
+            button.IsEnabled = true;
+        }
+    }
+
+    private void SetLoginStatus(string text, Brush brush)
+    {
+        if (loginStatusText != null)
+        {
+            loginStatusText.Text = text;
+            loginStatusText.Foreground = brush;
+        }
+    }
+
+    /// <summary>
     /// Tells the server to end the session, then always resets the local sign-in and license state,
     /// even when the server call fails.
     /// </summary>
@@ -653,6 +831,32 @@ public partial class MainWindow : Window
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Posts body as JSON to LicenseApiBaseUrl + endpoint without an Authorization header and
+        /// reads the reply as LoginAsync does. On a non-success status it returns the server's
+        /// parsed reply, or the given fallback if there is none.
+        /// </summary>
+        private async Task<T?> PostLicenseApiAsync<T>(string endpoint, object body, T fallback) where T : class
+        {
+            using var content = new StringContent(
+                JsonSerializer.Serialize(body),
+                Encoding.UTF8,
+                "application/json");
+
+            using var response = await LicenseHttpClient.PostAsync(LicenseApiBaseUrl + endpoint, content);
+
+            string responseJson = await response.Content.ReadAsStringAsync();
+
+            var result = JsonSerializer.Deserialize<T>(
+                responseJson,
+                new JsonSerializerOptions
+                {
+                    PropertyNameCaseInsensitive = true
+                });
+
+            return response.IsSuccessStatusCode ? result : result ?? fallback;
         }
 
         /// <summary>

@@ -136,6 +136,7 @@ public partial class MainWindow : Window
         SetNavigationAccess(SystemButton, loggedIn, "Anmeldung erforderlich");
         SetNavigationAccess(SecurityButton, loggedIn, "Anmeldung erforderlich");
         SetNavigationAccess(UpdatesButton, loggedIn, "Anmeldung erforderlich");
+        SetNavigationAccess(DriversButton, loggedIn, "Anmeldung erforderlich");
         SetNavigationAccess(MaintenanceButton, loggedIn, "Anmeldung erforderlich");
         SetNavigationAccess(NetworkButton, loggedIn, "Anmeldung erforderlich");
         SetNavigationAccess(ReportButton, loggedIn, "Anmeldung erforderlich");

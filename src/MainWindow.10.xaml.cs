@@ -667,8 +667,8 @@ namespace PCGuard.App
 
         /// <summary>
         /// One finished Defender scan. The list is saved as JSON and read back at start, so every
-        /// stored value has a public setter; FilesText and DurationText are derived and only
-        /// written, never read back.
+        /// stored value has a public setter; FilesText and DurationText are derived from them, so
+        /// the copies the file holds are never read back.
         /// </summary>
         private sealed class ScanHistoryItem
         {

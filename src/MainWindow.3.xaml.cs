@@ -122,6 +122,9 @@ public partial class MainWindow : Window
         });
     }
 
+    /// <summary>
+    /// Asks the server to mail a link for a new password to the given address.
+    /// </summary>
     private async void ForgotPasswordButton_Click(object sender, RoutedEventArgs e)
     {
         string email = publisherEmailBox.Text.Trim();
@@ -145,6 +148,9 @@ public partial class MainWindow : Window
         });
     }
 
+    /// <summary>
+    /// Asks the server to send the confirmation mail of a registration again.
+    /// </summary>
     private async void ResendVerificationButton_Click(object sender, RoutedEventArgs e)
     {
         string email = publisherEmailBox.Text.Trim();

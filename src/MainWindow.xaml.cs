@@ -168,8 +168,9 @@ public partial class MainWindow : Window
         }
 
         // While no token exists every call, including each timer tick, switches to the license
-        // page, so a signed-out user is held there.
-        if (!loggedIn)
+        // page when another page is shown, so a signed-out user is held there. A page already
+        // shown is not reopened, since that would scroll it back to the top on every tick.
+        if (!loggedIn && licensePage?.Visibility != Visibility.Visible)
         {
             OpenLicensePage();
         }

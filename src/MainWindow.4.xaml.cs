@@ -169,6 +169,7 @@ namespace PCGuard.App
             currentMotherboard = GetMotherboard();
             currentBios = GetBiosInformation();
 
+            ComputerNameText.Text = currentComputer;
             ProcessorText.Text = currentProcessor;
             RamText.Text = currentRam;
             GpuText.Text = currentGpu;
@@ -520,7 +521,8 @@ catch {
                 // Wraps each path in single quotes as a PowerShell literal and doubles every
                 // straight or typographic single quote, since PowerShell treats those as quote
                 // marks too; C:\a'b.txt becomes 'C:\a''b.txt'. The quoted paths are joined with
-                // commas to build the @(...) array for -ScanPath.
+                // commas into an @(...) list that the script scans one path at a time, since
+                // -ScanPath takes a single string.
                 string escaped =
                     string.Join(
                         ",",
@@ -533,7 +535,7 @@ catch {
                 string script = @"
 $ErrorActionPreference = 'Stop'
 try {
-    Start-MpScan -ScanType CustomScan -ScanPath @(" + escaped + @") -ErrorAction Stop
+    foreach ($scanPath in @(" + escaped + @")) { Start-MpScan -ScanType CustomScan -ScanPath $scanPath -ErrorAction Stop }
     $threatsBefore = @(Get-MpThreat -ErrorAction SilentlyContinue)
     $detectedCount = $threatsBefore.Count
     $remediatedCount = 0

@@ -6,6 +6,7 @@
  * helpers return a fallback value instead of throwing.
  */
 using System;
+using System.Globalization;
 
 namespace PCGuard.App;
 
@@ -111,8 +112,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Blank input gives an empty string. Text that parses under the current culture is rewritten
-    /// as day.month.year, and anything else comes back trimmed.
+    /// Blank input gives an empty string. Text that parses under the invariant culture, the form of
+    /// the driver script's [string] cast, is rewritten as day.month.year, and anything else comes
+    /// back trimmed.
     /// </summary>
     private string FormatDriverDate(string value)
     {
@@ -123,7 +125,7 @@ public partial class MainWindow
         {
             string clean = value.Trim();
 
-            if (DateTime.TryParse(clean, out DateTime parsed))
+            if (DateTime.TryParse(clean, CultureInfo.InvariantCulture, out DateTime parsed))
                 return parsed.ToString("dd.MM.yyyy");
 
             return clean;

@@ -498,8 +498,8 @@ public partial class MainWindow
             Orientation = Orientation.Horizontal
         };
 
-        // Each counter starts at "0" and is later overwritten with the matching count from the
-        // analysis result.
+        // Each counter starts at "0"; its value line, below the label, is later overwritten with the
+        // matching count from the analysis result.
         var critical = CreateEventCounter("KRITISCH", "0", Color.FromRgb(255, 77, 90));
         var errors = CreateEventCounter("FEHLER", "0", Color.FromRgb(255, 140, 0));
         var warnings = CreateEventCounter("WARNUNGEN", "0", Color.FromRgb(255, 190, 60));
@@ -550,9 +550,9 @@ public partial class MainWindow
                 // the UI thread.
                 var result = await Task.Run(AnalyzeWindowsEvents);
 
-                critical.Text = result.CriticalCount.ToString();
-                errors.Text = result.ErrorCount.ToString();
-                warnings.Text = result.WarningCount.ToString();
+                critical.Text = critical.Text.Split('\n')[0] + "\n" + result.CriticalCount;
+                errors.Text = errors.Text.Split('\n')[0] + "\n" + result.ErrorCount;
+                warnings.Text = warnings.Text.Split('\n')[0] + "\n" + result.WarningCount;
 
                 summary.Text = BuildEventSummary(result);
                 eventOutput.Text = result.DetailedReport;
@@ -664,7 +664,9 @@ public partial class MainWindow
                         LogName = logName,
                         TimeGenerated = entry.TimeGenerated,
                         Source = SafeText(entry.Source),
-                        EventId = entry.InstanceId,
+                        // The low 16 bits of InstanceId are the event ID that Event Viewer shows;
+                        // the bits above hold qualifiers such as severity.
+                        EventId = entry.InstanceId & 0xFFFF,
                         Type = entry.EntryType,
                         Message = CleanEventMessage(entry.Message)
                     };

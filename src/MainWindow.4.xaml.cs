@@ -535,7 +535,9 @@ catch {
                 string script = @"
 $ErrorActionPreference = 'Stop'
 try {
-    foreach ($scanPath in @(" + escaped + @")) { Start-MpScan -ScanType CustomScan -ScanPath $scanPath -ErrorAction Stop }
+    foreach ($scanPath in @(" + escaped + @")) {
+        Start-MpScan -ScanType CustomScan -ScanPath $scanPath -ErrorAction Stop
+    }
     $threatsBefore = @(Get-MpThreat -ErrorAction SilentlyContinue)
     $detectedCount = $threatsBefore.Count
     $remediatedCount = 0

@@ -498,7 +498,7 @@ public partial class MainWindow
             Orientation = Orientation.Horizontal
         };
 
-        // Each counter starts at "0"; its value line, below the label, is later overwritten with the
+        // Each counter starts at "0"; the line under its label is later overwritten with the
         // matching count from the analysis result.
         var critical = CreateEventCounter("KRITISCH", "0", Color.FromRgb(255, 77, 90));
         var errors = CreateEventCounter("FEHLER", "0", Color.FromRgb(255, 140, 0));

@@ -95,6 +95,10 @@ internal static class AppUpdater
             if (result != MessageBoxResult.Yes)
                 return;
 
+            // The user asked for the update, so a failed download is reported from here on even
+            // when the check ran automatically at start.
+            showAlreadyUpToDateMessage = true;
+
             var tempFile = Path.Combine(
                 Path.GetTempPath(),
                 UpdateFileName);
@@ -115,8 +119,10 @@ internal static class AppUpdater
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
+            // ResponseHeadersRead limits the client's 10-second timeout to the response headers;
+            // the installer itself is streamed into the file below however long that takes.
             using var response =
-                await client.GetAsync(update.DownloadUrl);
+                await client.GetAsync(update.DownloadUrl, HttpCompletionOption.ResponseHeadersRead);
 
             response.EnsureSuccessStatusCode();
 

@@ -108,9 +108,9 @@ namespace PCGuard.App
         }
 
         /// <summary>
-        /// Runs everything except the event analysis on the UI thread and returns a Task so callers
-        /// can await it. The direct writes to status text, button and log box depend on continuing
-        /// on the WPF dispatcher after the await.
+        /// Runs everything except the event analysis and the elevated commands on the UI thread and
+        /// returns a Task so callers can await it. The direct writes to status text, button and log
+        /// box depend on continuing on the WPF dispatcher after each await.
         /// </summary>
         private async Task StartAutomaticRepair()
         {
@@ -175,9 +175,9 @@ namespace PCGuard.App
                     return;
                 }
 
-                // Actions run one at a time. Each RunElevatedCommand call blocks until its cmd
-                // process exits, so the UI thread stays occupied for the full length of DISM, SFC
-                // and the other commands.
+                // Actions run one at a time. Each RunElevatedCommand call waits on a pool thread
+                // until its cmd process exits, so the window stays responsive for the full length
+                // of DISM, SFC and the other commands while the button stays disabled.
                 foreach (RepairAction action in actions)
                 {
                     log.AppendLine($"[{DateTime.Now:HH:mm:ss}] {action.Title}");
@@ -192,8 +192,8 @@ namespace PCGuard.App
 
                         // SFC runs only when DISM's cmd process both starts and exits with code 0.
                         // A refused elevation, a start failure or a non-zero exit skips SFC.
-                        bool dismStarted = RunElevatedCommand(
-                            "DISM.exe /Online /Cleanup-Image /RestoreHealth");
+                        bool dismStarted = await Task.Run(() => RunElevatedCommand(
+                            "DISM.exe /Online /Cleanup-Image /RestoreHealth"));
 
                         if (!dismStarted)
                         {
@@ -206,10 +206,12 @@ namespace PCGuard.App
 
                             log.AppendLine("SFC wird ausgeführt...");
 
-                            RunElevatedCommand(
-                                "sfc /scannow");
+                            bool sfcSucceeded = await Task.Run(() => RunElevatedCommand(
+                                "sfc /scannow"));
 
-                            log.AppendLine("SFC wurde ausgeführt.");
+                            log.AppendLine(sfcSucceeded
+                                ? "SFC wurde ausgeführt."
+                                : "SFC konnte nicht erfolgreich ausgeführt werden.");
                             log.AppendLine();
                         }
                     }
@@ -220,10 +222,12 @@ namespace PCGuard.App
                         // The four net commands are joined with &, so cmd runs each one even if
                         // the previous one failed, and the exit code RunElevatedCommand sees is
                         // that of the last command.
-                        RunElevatedCommand(
-                            "net stop wuauserv & net start wuauserv & net stop bits & net start bits");
+                        bool servicesRestarted = await Task.Run(() => RunElevatedCommand(
+                            "net stop wuauserv & net start wuauserv & net stop bits & net start bits"));
 
-                        log.AppendLine("Windows-Update-Dienste wurden verarbeitet.");
+                        log.AppendLine(servicesRestarted
+                            ? "Windows-Update-Dienste wurden verarbeitet."
+                            : "Windows-Update-Dienste konnten nicht erfolgreich verarbeitet werden.");
                         log.AppendLine();
                     }
                     else if (action.Id == "NETWORK")
@@ -232,12 +236,16 @@ namespace PCGuard.App
 
                         // Flushing DNS and resetting Winsock use two separate elevated cmd
                         // processes, each waited for in turn.
-                        RunElevatedCommand("ipconfig /flushdns");
-                        log.AppendLine("DNS-Cache wurde geleert.");
+                        bool dnsFlushed = await Task.Run(() => RunElevatedCommand("ipconfig /flushdns"));
+                        log.AppendLine(dnsFlushed
+                            ? "DNS-Cache wurde geleert."
+                            : "DNS-Cache konnte nicht geleert werden.");
 
                         log.AppendLine("Winsock wird zurückgesetzt...");
-                        RunElevatedCommand("netsh winsock reset");
-                        log.AppendLine("Winsock wurde zurückgesetzt.");
+                        bool winsockReset = await Task.Run(() => RunElevatedCommand("netsh winsock reset"));
+                        log.AppendLine(winsockReset
+                            ? "Winsock wurde zurückgesetzt."
+                            : "Winsock konnte nicht zurückgesetzt werden.");
 
                         log.AppendLine("Hinweis: Ein Neustart kann erforderlich sein.");
                         log.AppendLine();

@@ -6,7 +6,8 @@
  * PCGUARD_SCAN_RESULT, which UpdateSecurityResultFromPowerShell and GetPowerShellMessage parse.
  * Each finished scan is put at the front of ScanHistoryItems, capped at ten entries and saved as
  * JSON, which LoadScanHistory reads back. The scan handlers disable all four scan and update
- * buttons and re-enable them in finally blocks.
+ * buttons and re-enable them in finally blocks, the update button only while no signature update
+ * is running.
  */
 using System;
 using System.Collections.Generic;
@@ -477,7 +478,7 @@ catch {
                 QuickVirusScanButton.IsEnabled = true;
                 FullVirusScanButton.IsEnabled = true;
                 CustomVirusScanButton.IsEnabled = true;
-                DefenderUpdateButton.IsEnabled = true;
+                DefenderUpdateButton.IsEnabled = !defenderUpdateRunning;
             }
         }
 
@@ -530,8 +531,8 @@ catch {
                     );
 
                 // Uses the same marker lines as the quick and full scan script but has no
-                // one-second pause. A Remove-MpThreat failure is not caught locally here: it jumps
-                // to the outer catch, and the whole run is reported as PCGUARD_SCAN_ERROR.
+                // one-second pause. Like there, a Remove-MpThreat failure is ignored, so the
+                // finished scan still reports its threats and only Remediated stays lower.
                 string script = @"
 $ErrorActionPreference = 'Stop'
 try {
@@ -542,7 +543,11 @@ try {
     $detectedCount = $threatsBefore.Count
     $remediatedCount = 0
     if ($detectedCount -gt 0) {
-        Remove-MpThreat -ErrorAction Stop
+        try {
+            Remove-MpThreat -ErrorAction Stop
+        }
+        catch {
+        }
         $threatsAfter = @(Get-MpThreat -ErrorAction SilentlyContinue)
         $remediatedCount = [Math]::Max(0, $detectedCount - $threatsAfter.Count)
     }
@@ -580,9 +585,15 @@ catch {
                 QuickVirusScanButton.IsEnabled = true;
                 FullVirusScanButton.IsEnabled = true;
                 CustomVirusScanButton.IsEnabled = true;
-                DefenderUpdateButton.IsEnabled = true;
+                DefenderUpdateButton.IsEnabled = !defenderUpdateRunning;
             }
         }
+
+        /// <summary>
+        /// True while a signature update runs, so a scan that ends in the meantime leaves the
+        /// update button disabled instead of allowing a second update.
+        /// </summary>
+        private bool defenderUpdateRunning;
 
         /// <summary>
         /// Runs Update-MpSignature on a thread-pool thread. Success is judged only by the
@@ -595,6 +606,7 @@ catch {
             try
             {
                 DefenderUpdateButton.IsEnabled = false;
+                defenderUpdateRunning = true;
 
                 SecurityScanStatusText.Text = "Sicherheitsintelligenz wird aktualisiert...";
                 SecurityScanStatusText.Foreground = BlueBrush;
@@ -651,6 +663,7 @@ catch {
             }
             finally
             {
+                defenderUpdateRunning = false;
                 DefenderUpdateButton.IsEnabled = true;
             }
         }

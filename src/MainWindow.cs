@@ -150,7 +150,8 @@ public partial class MainWindow
                 rememberedEmailsListBox.SelectionChanged += RememberedEmailSelected;
 
                 // Anchored below the dropdown button. Because StaysOpen is false, a click outside
-                // the popup closes it without going through the button handler.
+                // the popup closes it. The button takes no clicks while the list is open, so a
+                // click on it only closes the list instead of reopening it in its handler.
                 rememberedEmailsPopup = new Popup
                 {
                     PlacementTarget = rememberedEmailsButton,
@@ -159,6 +160,8 @@ public partial class MainWindow
                     AllowsTransparency = true,
                     Child = rememberedEmailsListBox
                 };
+                rememberedEmailsPopup.Opened += (s, e) => rememberedEmailsButton.IsHitTestVisible = false;
+                rememberedEmailsPopup.Closed += (s, e) => rememberedEmailsButton.IsHitTestVisible = true;
 
                 // With no column set, this border sits in column 0 over the text box. Because
                 // IsHitTestVisible is false, clicks still reach the box beneath it.

@@ -149,11 +149,13 @@ public partial class MainWindow : Window
         {
             repairCenterButton.IsEnabled = repairEnabled;
             repairCenterButton.Opacity = repairEnabled ? 1 : 0.45;
-            // The tooltip stays set even while the button is enabled, showing the Pro text
-            // whenever a token exists.
-            repairCenterButton.ToolTip = !loggedIn
-                ? "Anmeldung erforderlich"
-                : "PC Guard Pro erforderlich";
+            // Like SetNavigationAccess, the tooltip is cleared once access is granted; otherwise it
+            // names what is missing.
+            repairCenterButton.ToolTip = repairEnabled
+                ? null
+                : !loggedIn
+                    ? "Anmeldung erforderlich"
+                    : "PC Guard Pro erforderlich";
         }
 
         if (licenseButton != null)

@@ -31,17 +31,17 @@ namespace PCGuard.App
             {
                 // GetTypeFromProgID returns null when the ProgID is not registered, which makes
                 // the early return below the path for systems without the agent.
-                Type? searcherType =
+                Type? sessionType =
                     Type.GetTypeFromProgID("Microsoft.Update.Session");
 
-                if (searcherType is null)
+                if (sessionType is null)
                 {
                     return UpdateInstallResult.Failed(
                         "Der Windows Update Agent ist auf diesem System nicht verfügbar.");
                 }
 
                 dynamic updateSession =
-                    Activator.CreateInstance(searcherType)!;
+                    Activator.CreateInstance(sessionType)!;
 
                 // Identifies this caller to the agent; the downloader and installer below are
                 // given the same value.

@@ -533,7 +533,7 @@ namespace PCGuard.App
             public string Role { get; set; }
         }
 
-        // v1.7.0: Abo-Verwaltung (Kündigung)
+        // Abo-Verwaltung (Kündigung)
         private sealed class ApiSubscription
         {
             /// <summary>

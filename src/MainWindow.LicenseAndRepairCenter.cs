@@ -307,12 +307,12 @@ public partial class MainWindow : Window
     /// Runs once and hooks every known navigation button so that leaving for another page collapses
     /// the license page.
     /// </summary>
-    private void InitializeLicenseNavigationFix()
+    private void InitializeLicenseNavigation()
     {
-        if(licenseNavigationFixInitialized)
+        if(licenseNavigationInitialized)
             return;
 
-        licenseNavigationFixInitialized=true;
+        licenseNavigationInitialized=true;
 
         DashboardButton.Click+=
             NavigationHidesLicensePage;

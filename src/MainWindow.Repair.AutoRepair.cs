@@ -192,10 +192,10 @@ namespace PCGuard.App
 
                         // SFC runs only when DISM's cmd process both starts and exits with code 0.
                         // A refused elevation, a start failure or a non-zero exit skips SFC.
-                        bool dismStarted = await Task.Run(() => RunElevatedCommand(
+                        bool dismSucceeded = await Task.Run(() => RunElevatedCommand(
                             "DISM.exe /Online /Cleanup-Image /RestoreHealth"));
 
-                        if (!dismStarted)
+                        if (!dismSucceeded)
                         {
                             log.AppendLine("DISM konnte nicht erfolgreich gestartet werden.");
                         }

@@ -98,14 +98,14 @@ public partial class MainWindow : Window
     {
         try
         {
-            var session = Type.GetTypeFromProgID("Microsoft.Update.Session");
-            if (session == null)
+            var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
+            if (sessionType == null)
                 throw new InvalidOperationException("Der Windows Update Agent ist auf diesem System nicht verfügbar.");
 
-            dynamic sessionObj = Activator.CreateInstance(session)!;
-            sessionObj.ClientApplicationID = "PC Guard";
+            dynamic updateSession = Activator.CreateInstance(sessionType)!;
+            updateSession.ClientApplicationID = "PC Guard";
 
-            dynamic searcher = sessionObj.CreateUpdateSearcher();
+            dynamic searcher = updateSession.CreateUpdateSearcher();
             dynamic result = searcher.Search("IsInstalled=0 and IsHidden=0");
 
             foreach (dynamic update in result.Updates)

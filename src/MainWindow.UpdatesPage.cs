@@ -183,7 +183,7 @@ public partial class MainWindow
 
             // Items whose size could not be read add 0, so the total can be lower than the real
             // download size.
-            double size = System.Linq.Enumerable.Sum(UpdateItems, x => x.SizeMb);
+            double size = UpdateItems.Sum(x => x.SizeMb);
             UpdateSizeText.Text = $"{size:F1} MB";
 
             currentUpdateStatus = count == 0

@@ -90,7 +90,7 @@ public partial class MainWindow : Window
     private bool licenseAutoRefreshInitialized;
     private bool licenseRefreshRunning;
 
-    private bool licenseNavigationFixInitialized;
+    private bool licenseNavigationInitialized;
 
     private bool repairCenterInitialized;
     private Button repairCenterButton;
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             InitializeRepairCenter();
             InitializeLegalPages();
             InitializeLicensePage();
-            InitializeLicenseNavigationFix();
+            InitializeLicenseNavigation();
             InitializeLicenseAutoRefresh();
             InitializeAccessControl();
             InitializeFreeInfo();
